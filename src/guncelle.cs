@@ -1,0 +1,344 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Globalization;
+using System.Threading;
+using System.Collections.Generic;
+
+namespace Zaldatix.Guncelleyici
+{
+    /// <summary>Sunucudan beklenmeyen veri geldiğinde fırlatılan hata.</summary>
+    class BozukVeriHatasi : Exception
+    {
+        public BozukVeriHatasi(string mesaj) : base(mesaj) { }
+    }
+
+    /// <summary>İnternet indirme katmanı. Yeniden dener, kaldığı yerden sürdürür, doğrular.</summary>
+    sealed class Indirici
+    {
+        public const string KullaniciAjani = "Zaldatix-Guncelleyici/1.0";
+        /// <summary>Arka arkaya bu kadar denemede ileme sıfır kalırsa vazgeçilir.</summary>
+        public const int IlerlemesizSinir = 4;
+        /// <summary>Bir dosya için en fazla bu kadar deneme.</summary>
+        public const int MutlakSinir = 200;
+
+        readonly string adres;
+        readonly bool httpsZorunlu;
+        volatile bool durdu;
+        readonly List<HttpWebRequest> aktif = new List<HttpWebRequest>();
+
+        public Indirici(string adres)
+        {
+            this.adres = adres;
+            this.httpsZorunlu = adres.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
+        }
+
+        public void Durdur()
+        {
+            durdu = true;
+            lock (aktif)
+            {
+                foreach (HttpWebRequest r in aktif)
+                {
+                    try { r.Abort(); } catch (Exception) { }
+                }
+            }
+        }
+
+        HttpWebRequest IstekHazirla(string url)
+        {
+            // CDN'in eski bir sürümü önlemesini engelle: her istek özgün olmalı.
+            HttpWebRequest r = (HttpWebRequest)WebRequest.Create(url);
+            r.UserAgent = KullaniciAjani;
+            r.Timeout = 30000;
+            r.ReadWriteTimeout = 60000;
+            r.AllowAutoRedirect = true;
+            r.MaximumAutomaticRedirections = 10; // .NET'in varsayılanı 50'dir
+            r.AutomaticDecompression = DecompressionMethods.None; // Content-Length tek başına güvenilmel.
+            r.CachePolicy = new System.Net.Cache.HttpRequestCachePolicy(
+                System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
+            lock (aktif)
+            {
+                if (durdu) throw new IptalHatasi();
+                aktif.Add(r);
+            }
+            return r;
+        }
+
+        void Birak(HttpWebRequest istek)
+        {
+            lock (aktif) { aktif.Remove(istek); }
+        }
+
+        void YanitDenetle(HttpWebResponse y)
+        {
+            // Yönlendirmenin sonunda https kalmış mı? Sessizce http'ye düşmeyi reddet.
+            if (httpsZorunlu && !string.Equals(y.ResponseUri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase))
+                throw new GuncellemeHatasi("Güncelleme sunucusu güvensiz (http) bir adrese yönlendirdi; indirme durduruldu.");
+        }
+
+        static int DurumKodu(WebException e)
+        {
+            HttpWebResponse y = e.Response as HttpWebResponse;
+            if (y == null) return 0;
+            int kod = (int)y.StatusCode;
+            try { y.Close(); } catch (Exception) { } // yanıt gövdesi serbest bırakılmadan kalmasın
+            return kod;
+        }
+
+        public void Bekle(int ms)
+        {
+            for (int kalan = ms; kalan > 0; kalan -= 100)
+            {
+                if (durdu) throw new IptalHatasi();
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>Küçük dosyalar. null döndürebilir (isteğe bağlı öğeler için).</summary>
+        public byte[] KucukIndir(string ad, int azami, bool yoksaNull)
+        {
+            Exception son = null;
+            for (int deneme = 1; deneme <= 3; deneme++)
+            {
+                if (durdu) throw new IptalHatasi();
+                string url = adres + ad + "?t=" + DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture);
+                HttpWebRequest istek = IstekHazirla(url);
+                try
+                {
+                    using (HttpWebResponse y = (HttpWebResponse)istek.GetResponse())
+                    {
+                        YanitDenetle(y);
+                        using (Stream s = y.GetResponseStream())
+                        using (MemoryStream bellek = new MemoryStream())
+                        {
+                            byte[] tampon = new byte[65536];
+                            int sayi;
+                            while ((sayi = s.Read(tampon, 0, tampon.Length)) > 0)
+                            {
+                                if (durdu) throw new IptalHatasi();
+                                if (bellek.Length + sayi > azami)
+                                    throw new GuncellemeHatasi(ad + " beklenenden çok büyük; güncelleme sunucusu yanlış yanıt veriyor.");
+                                bellek.Write(tampon, 0, sayi);
+                            }
+                            Gunluk.Yaz(ad + " alındı (" + bellek.Length + " bayt).");
+                            return bellek.ToArray();
+                        }
+                    }
+                }
+                catch (WebException we)
+                {
+                    if (durdu) throw new IptalHatasi();
+                    son = we;
+                    int kod = DurumKodu(we);
+                    Gunluk.Yaz(ad + " alınamadı (deneme " + deneme + "): "
+                        + (kod != 0 ? "HTTP " + kod + " " : "") + we.Message);
+                    if (kod == 404 && yoksaNull) return null;
+                    if (kod == 404 && deneme >= 2)
+                        throw new GuncellemeHatasi(ad + " güncelleme sunucusunda bulunamadı (HTTP 404). Adres: " + adres);
+                    if (deneme < 3) Bekle(1000 * deneme);
+                }
+                catch (IOException ioe)
+                {
+                    if (durdu) throw new IptalHatasi();
+                    son = ioe;
+                    Gunluk.Yaz(ad + " alınamadı (deneme " + deneme + "): " + ioe.Message);
+                    if (deneme < 3) Bekle(1000 * deneme);
+                }
+                finally { Birak(istek); }
+            }
+            throw new GuncellemeHatasi("Güncelleme sunucusuna ulaşılamadı ("
+                + (son != null ? son.Message : "bilinmeyen hata")
+                + "). İnternet bağlantınızı denetleyin.");
+        }
+
+        static long AralikBaslangici(string contentRange)
+        {
+            // "bytes 123-999/1000"
+            if (string.IsNullOrEmpty(contentRange)) return -1;
+            string deger = contentRange.Trim();
+            if (!deger.StartsWith("bytes ", StringComparison.OrdinalIgnoreCase)) return -1;
+            deger = deger.Substring(6).Trim();
+            int kesme = deger.IndexOf('-');
+            if (kesme <= 0) return -1;
+            long bas;
+            return long.TryParse(deger.Substring(0, kesme), NumberStyles.None, CultureInfo.InvariantCulture, out bas) ? bas : -1;
+        }
+
+        public void BlobIndir(string ad, long beklenen, string part, Action<long> konum)
+        {
+            Indir(ad, 0, beklenen, false, part, konum);
+        }
+
+        /// <summary>Ortak dosyanın belirlenmiş aralığı.</summary>
+        public void AralikIndir(string ad, long bas, long uzunluk, string part, Action<long> konum)
+        {
+            Indir(ad, bas, uzunluk, true, part, konum);
+        }
+
+        /// <summary>beklenen bayt alınınca biter; bağlantı kesilirse kaldığı yerden sürdürür.
+        /// konum(done) indirme ilerlemesi bu parça dosyasındaki konumu bildirir.</summary>
+        void Indir(string ad, long bas, long beklenen, bool aralikli, string part, Action<long> konum)
+        {
+            string url = adres + ad;
+            Exception son = null;
+            int deneme = 0;
+            int ikiYuzDortSayaci = 0;
+            long enIyiIlerleme = File.Exists(part) ? new FileInfo(part).Length : 0;
+
+            for (int mutlak = 1; mutlak <= MutlakSinir; mutlak++)
+            {
+                if (durdu) throw new IptalHatasi();
+
+                long mevcut = File.Exists(part) ? new FileInfo(part).Length : 0;
+
+                if (mevcut > beklenen)
+                {
+                    // Paketin önceki sürümünden kalmış bozuk parça: sil ve baştan iste, ilerling.
+                    Gunluk.Yaz(ad + ": yarım dosya beklenenden büyük, siliniyor.");
+                    Dosya.Sil(part);
+                    mevcut = 0;
+                }
+
+                konum(mevcut);
+
+                if (mevcut == beklenen && beklenen > 0) return; // zaten tam (devam ettirilen oturum)
+
+                bool sunucundaYok = false;
+                HttpWebRequest istek = IstekHazirla(url);
+                if (aralikli) istek.AddRange(bas + mevcut, bas + beklenen - 1);
+                else if (mevcut > 0) istek.AddRange(mevcut);
+
+                try
+                {
+                    using (HttpWebResponse yanit = (HttpWebResponse)istek.GetResponse())
+                    {
+                        YanitDenetle(yanit);
+
+                        long boslukAtla = 0;
+                        bool dosyaAcildi = true;
+
+                        if (yanit.StatusCode == HttpStatusCode.PartialContent)
+                        {
+                            long nereden = AralikBaslangici(yanit.Headers["Content-Range"]);
+                            if (nereden != bas + mevcut)
+                            {
+                                // Sunucu farklı bir aralık döndürdü: sessizce yanlış yere yazmak yerine
+                                // baştan al.
+                                Gunluk.Yaz(ad + ": sunucu beklenmeyen aralık döndürdü ("
+                                    + yanit.Headers["Content-Range"] + "), baştan indirilecek.");
+                                Dosya.Sil(part);
+                                konum(0);
+                                son = new IOException("beklenmeyen Content-Range");
+                                dosyaAcildi = false;
+                                sunucundaYok = true;
+                            }
+                            else
+                            {
+                                boslukAtla = mevcut;
+                                if (mevcut > 0) Gunluk.Yaz(ad + ": kaldığı yerden sürüyor (" + mevcut + " bayt zaten var, HTTP 206).");
+                            }
+                        }
+                        else
+                        {
+                            // Sunucu aralığı yok saydı; gelen akışı baştan oku.
+                            if (mevcut > 0 || bas > 0) Gunluk.Yaz(ad + ": sunucu aralıklı indirmeyi desteklemiyor (HTTP " + (int)yanit.StatusCode + "), baştan okunuyor.");
+                            konum(0);
+                        }
+
+                        long atlanacak = yanit.StatusCode == HttpStatusCode.PartialContent ? 0 : bas;
+
+                        if (dosyaAcildi)
+                        {
+                        long indirildi = boslukAtla;
+                        using (Stream veriAkisi = yanit.GetResponseStream())
+                        using (var cikis = new FileStream(part, boslukAtla == 0 ? FileMode.Create : FileMode.Append,
+                            FileAccess.Write, FileShare.Read, 65536))
+                        {
+                            byte[] tampon = new byte[65536];
+                            int okunan;
+                            while (atlanacak > 0 && (okunan = veriAkisi.Read(tampon, 0,
+                                (int)Math.Min(tampon.Length, atlanacak))) > 0)
+                            {
+                                if (durdu) throw new IptalHatasi();
+                                atlanacak -= okunan;
+                            }
+
+                            while ((okunan = veriAkisi.Read(tampon, 0, tampon.Length)) > 0)
+                            {
+                                if (durdu) throw new IptalHatasi();
+                                if (aralikli && indirildi + okunan > beklenen) okunan = (int)(beklenen - indirildi);
+                                indirildi += okunan;
+                                if (indirildi > beklenen)
+                                    throw new BozukVeriHatasi("sunucudan beklenenden fazla veri geldi");
+                                cikis.Write(tampon, 0, okunan);
+                                konum(indirildi);
+                                if (aralikli && indirildi == beklenen) break;
+                            }
+                        }
+
+                        if (indirildi == beklenen) return;
+
+                        // Parça bitmeden akış kapandı: yeniden denenecek.
+                        son = new IOException("bağlantı erken kesildi (" + indirildi + "/" + beklenen + " bayt)");
+                        Gunluk.Yaz(ad + ": " + son.Message + "; yeniden denenecek.");
+                        }
+                    }
+                }
+                catch (WebException ex)
+                {
+                    if (durdu) throw new IptalHatasi();
+                    son = ex;
+                    int kod = DurumKodu(ex);
+                    Gunluk.Yaz(ad + " indirilemedi (deneme " + mutlak + "): "
+                        + (kod != 0 ? "HTTP " + kod + " " : "") + ex.Message);
+                    if (kod == 416)
+                    {
+                        Dosya.Sil(part); // aralık geçersiz: baştan
+                        konum(0);
+                        sunucundaYok = true;
+                    }
+                    if (kod == 404)
+                    {
+                        deneme++;
+                        if (deneme >= 2) break;
+                    }
+                }
+                catch (IOException ex)
+                {
+                    if (durdu) throw new IptalHatasi();
+                    son = ex;
+                    Gunluk.Yaz(ad + " indirilirken bağlantı sorunu (deneme " + mutlak + "): " + ex.Message);
+                }
+                finally
+                {
+                    Birak(istek);
+                }
+
+                // Her tur ilerleme kaydeder; ikiYuzDortSayaci ilerlemesiz turları sayar.
+                long yeni = File.Exists(part) ? new FileInfo(part).Length : 0;
+                bool artti = yeni > enIyiIlerleme;
+                if (artti)
+                {
+                    enIyiIlerleme = yeni;
+                    ikiYuzDortSayaci = 0;
+                }
+                else
+                {
+                    ikiYuzDortSayaci++;
+                }
+
+                if (ikiYuzDortSayaci >= IlerlemesizSinir)
+                {
+                    Gunluk.Yaz(ad + ": art arda " + ikiYuzDortSayaci + " denemede ilerleme olmadı; vazgeçiliyor.");
+                    break;
+                }
+
+                if (!sunucundaYok)
+                    Bekle(artti ? 500 : 1000 * ikiYuzDortSayaci);
+            }
+
+            throw new GuncellemeHatasi(ad + " indirilemedi: " + (son != null ? son.Message : "bilinmeyen hata"));
+        }
+    }
+}
