@@ -4,6 +4,8 @@ using System.Net;
 using System.Globalization;
 using System.Threading;
 using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace Zaldatix.Guncelleyici
 {
@@ -11,6 +13,18 @@ namespace Zaldatix.Guncelleyici
     class BozukVeriHatasi : Exception
     {
         public BozukVeriHatasi(string mesaj) : base(mesaj) { }
+    }
+
+    /// <summary>Güncelleme ya da kurulum kullanıcıya gösterilecek bir nedenle yapılamadığında fırlatılan hata.</summary>
+    class GuncellemeHatasi : Exception
+    {
+        public GuncellemeHatasi(string mesaj) : base(mesaj) { }
+    }
+
+    /// <summary>İş kullanıcı tarafından durdurulduğunda (başlatıcı kapatıldı) fırlatılan hata.</summary>
+    class IptalHatasi : Exception
+    {
+        public IptalHatasi() : base("İşlem durduruldu.") { }
     }
 
     /// <summary>İnternet indirme katmanı. Yeniden dener, kaldığı yerden sürdürür, doğrular.</summary>
@@ -339,6 +353,128 @@ namespace Zaldatix.Guncelleyici
             }
 
             throw new GuncellemeHatasi(ad + " indirilemedi: " + (son != null ? son.Message : "bilinmeyen hata"));
+        }
+    }
+
+    /// <summary>Kurulum klasörünü güncelleme sunucusundaki yama.json ile eşitler (başlatıcı açılınca, arka planda).</summary>
+    sealed class Guncelleyici
+    {
+        readonly string kok;
+        readonly byte[] anahtar;
+        readonly Indirici indirici;
+        volatile bool durdu;
+
+        public Guncelleyici(string kok, string adres, byte[] anahtar)
+        {
+            this.kok = Yollar.KokTam(kok);
+            this.anahtar = anahtar;
+            if (adres != null) indirici = new Indirici(adres);
+        }
+
+        public void Durdur()
+        {
+            durdu = true;
+            if (indirici != null) indirici.Durdur();
+        }
+
+        /// <summary>ilerleme(binde, metin): binde -1 iken denetleniyor, sonra indirilen gz_boyut toplamının bindesi.</summary>
+        public void Calistir(Action<int, string> ilerleme)
+        {
+            if (indirici == null) throw new GuncellemeHatasi("Güncelleme adresi okunamadı; guncelleme.json dosyasını denetleyin.");
+            ilerleme(-1, "Güncellemeler denetleniyor…");
+            Manifest m = Manifest.Coz(indirici.KucukIndir("yama.json", 16 << 20, false), "yama.json", false);
+            byte[] acar = null;
+            if (m.Uzanti == Blob.Sifreli)
+            {
+                if (anahtar == null)
+                    throw new GuncellemeHatasi("Yama şifreli (.mdy), ama bu başlatıcıda şifre anahtarı yok.");
+                if (Sifre.Iz(anahtar) != m.AnahtarIzi)
+                    throw new GuncellemeHatasi("Yama başka bir şifre anahtarıyla hazırlanmış (yama " + m.AnahtarIzi + ", başlatıcı " + Sifre.Iz(anahtar) + ").");
+                acar = anahtar;
+            }
+            string durum = Path.Combine(kok, ".zaldatix_yama");
+            string indir = Path.Combine(durum, "indir");
+            Directory.CreateDirectory(indir);
+            string kuruluYol = Path.Combine(durum, "kurulu.json");
+            Dictionary<string, DosyaGirdisi> kurulu = new Dictionary<string, DosyaGirdisi>(StringComparer.OrdinalIgnoreCase);
+            try
+            {
+                if (File.Exists(kuruluYol))
+                    foreach (DosyaGirdisi k in Manifest.Coz(File.ReadAllBytes(kuruluYol), "kurulu.json", true).Dosyalar) kurulu[k.Yol] = k;
+            }
+            catch (BozukVeriHatasi e) { Gunluk.Yaz(e.Message + " — tüm dosyalar özetiyle denetlenecek."); }
+
+            List<DosyaGirdisi> gerekli = new List<DosyaGirdisi>();
+            long toplam = 0;
+            foreach (DosyaGirdisi g in m.Dosyalar)
+            {
+                if (durdu) throw new IptalHatasi();
+                DosyaGirdisi k;
+                if (Guncel(Yollar.Birlestir(kok, g.Yol), g, kurulu.TryGetValue(g.Yol, out k) ? k : null)) continue;
+                gerekli.Add(g);
+                toplam += g.GzBoyut;
+            }
+            Gunluk.Yaz("Güncelleme: " + m.Dosyalar.Count + " dosyadan " + gerekli.Count + " tanesi indirilecek (" + Bicim.Boyut(toplam) + ").");
+
+            long biten = 0;
+            foreach (DosyaGirdisi g in gerekli)
+            {
+                string part = Path.Combine(indir, g.Sha256 + m.Uzanti + ".part");
+                string metin = "İndiriliyor: " + g.Yol + " (" + Bicim.Boyut(g.Boyut) + ")";
+                long onceki = biten;
+                indirici.BlobIndir((g.Pl ?? g.Yol) + m.Uzanti, g.GzBoyut, part, konum => ilerleme(Binde(onceki + konum, toplam), metin));
+                Yerlestir(part, Yollar.Birlestir(kok, g.Yol), g, acar);
+                biten += g.GzBoyut;
+            }
+
+            Dosya.AtomikYaz(kuruluYol, m.Yaz());
+            if (m.Surum != null) Dosya.AtomikYaz(Path.Combine(kok, "yama_surumu.txt"), new UTF8Encoding(false).GetBytes(m.Surum + "\r\n"));
+            Kurulum.KayitTazele(kok);
+            Kurulum.BirKezKur(kok);
+            ilerleme(1000, "Oyun güncel" + (m.Surum != null ? " (sürüm " + m.Surum + ")." : "."));
+        }
+
+        static int Binde(long bolum, long toplam)
+        {
+            return toplam <= 0 ? 1000 : (int)Math.Min(1000, bolum * 1000 / toplam);
+        }
+
+        // kurulu.json aynı sha256'yı listeliyor, boyut ve zaman da tutuyorsa güncel; yoksa SHA-256'sı karar verir.
+        static bool Guncel(string hedef, DosyaGirdisi g, DosyaGirdisi kurulu)
+        {
+            FileInfo f = new FileInfo(hedef);
+            if (!f.Exists || f.Length != g.Boyut) return false;
+            if (kurulu != null && kurulu.Sha256 == g.Sha256 && f.LastWriteTimeUtc.Ticks == g.Zaman) return true;
+            return Ozet.Dosya(hedef) == g.Sha256;
+        }
+
+        // İndirilen parçayı açıp hedefin yanına (.yeni) yazar, boyut ve SHA-256 tutarsa hedefin yerine koyar.
+        void Yerlestir(string part, string hedef, DosyaGirdisi g, byte[] acar)
+        {
+            string yeni = hedef + ".yeni";
+            Directory.CreateDirectory(Path.GetDirectoryName(hedef));
+            try
+            {
+                using (SHA256 sha = SHA256.Create())
+                {
+                    long boy;
+                    using (FileStream cikis = new FileStream(yeni, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16))
+                        boy = Blob.Ac(part, acar, g.Boyut, (b, n) => { cikis.Write(b, 0, n); sha.TransformBlock(b, 0, n, null, 0); }, () => durdu);
+                    sha.TransformFinalBlock(new byte[0], 0, 0);
+                    if (boy != g.Boyut || Ozet.Onaltilik(sha.Hash) != g.Sha256)
+                        throw new BozukVeriHatasi(g.Yol + ": indirilen dosyanın boyutu ya da SHA-256 özeti tutmuyor.");
+                }
+            }
+            catch (Exception e)
+            {
+                Dosya.Sil(yeni);
+                if (e is BozukVeriHatasi) Dosya.Sil(part); // bozuk parça bir dahaki açılışta baştan indirilsin
+                throw;
+            }
+            Dosya.Sil(hedef);
+            Dosya.Tasi(yeni, hedef);
+            File.SetLastWriteTimeUtc(hedef, new DateTime(g.Zaman, DateTimeKind.Utc));
+            Dosya.Sil(part);
         }
     }
 }

@@ -75,7 +75,8 @@ namespace Zaldatix.Guncelleyici
             string kayitli = KayitliKonum();
             if (kayitli != null) return kayitli;
 
-            string sistemKok = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
+            string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            string sistemKok = string.IsNullOrEmpty(windows) ? null : Path.GetPathRoot(windows);
             if (string.IsNullOrEmpty(sistemKok))
                 sistemKok = "C:\\";
             string secilenDisk = sistemKok;
