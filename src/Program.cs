@@ -47,7 +47,7 @@ namespace Zaldatix.Guncelleyici
                 string neden = Kurulum.KonumDenetle(secilen);
                 if (neden != null)
                 {
-                    SoruPenceresi.Goster(null, baslik, neden, null, "Başka klasör seç", true);
+                    SoruPenceresi.Goster(null, baslik, neden, null, "Tamam", true);
                     continue;
                 }
                 if (SoruPenceresi.Goster(null, baslik, Kurulum.UygulamaAdi + " bu klasöre kurulacak:\r\n\r\n" + secilen, "Kur", "Vazgeç", false) != 1)
