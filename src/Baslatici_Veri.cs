@@ -40,6 +40,8 @@ namespace Zaldatix.Guncelleyici
         public const string VarsayilanKanalAdi = "Manisa";
         public const string VarsayilanKanalAdresi = "203.0.113.51";
         public const int VarsayilanKanalPortu = 443;
+        // Test amaçlı: ZALDATIX_KANAL_ADRESI verilirse varsayılan kanal o adrese (ör. 127.0.0.1) bağlanır
+        public static string KanalAdresi { get { string s = Environment.GetEnvironmentVariable("ZALDATIX_KANAL_ADRESI"); return string.IsNullOrEmpty(s) ? VarsayilanKanalAdresi : s; } }
 
         // 16 baytlık durum isteği/yanıtının imzası
         private const uint DurumImza = 0x5244444D;
@@ -181,7 +183,7 @@ namespace Zaldatix.Guncelleyici
             cozulen = new List<Kanal>();
             Kanal v = new Kanal();
             v.Ad = BaslaticiVeri.VarsayilanKanalAdi;
-            v.Adres = BaslaticiVeri.VarsayilanKanalAdresi;
+            v.Adres = BaslaticiVeri.KanalAdresi;
             v.Port = BaslaticiVeri.VarsayilanKanalPortu;
             cozulen.Add(v);
             return cozulen;

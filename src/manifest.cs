@@ -73,7 +73,7 @@ namespace Zaldatix.Guncelleyici
             catch (BozukVeriHatasi e) { throw new BozukVeriHatasi(dosya + " bozuk: " + e.Message); }
         }
 
-        // DESIGN'daki biçimde JSON metni (UTF-8, BOM'suz).
+        // yama.json metni: surum, uzanti, varsa anahtar_izi ve her dosya için yol/boyut/sha256/gz_boyut/zaman[/pl] (UTF-8, BOM'suz).
         public byte[] Yaz()
         {
             StringBuilder sb = new StringBuilder();

@@ -8,6 +8,7 @@ kok="$(cd "$(dirname "$0")/.." && pwd)"
 is="${ZALDATIX_IS:-/tmp/zaldatix}"
 kurulum="${ZALDATIX_KURULUM:-$is/kurulum}"
 export ZALDATIX_KISAYOL_KLASORU="${ZALDATIX_KISAYOL_KLASORU:-$is/kisayollar}"
+export ZALDATIX_KANAL_ADRESI="127.0.0.1"
 
 dotnet build "$kok/RalraVan.sln" -v q -nologo
 exe="$kok/src/bin/Debug/net48/RalraVan.exe"
