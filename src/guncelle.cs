@@ -212,6 +212,7 @@ namespace Zaldatix.Guncelleyici
                     Gunluk.Yaz(ad + ": yarım dosya beklenenden büyük, siliniyor.");
                     Dosya.Sil(part);
                     mevcut = 0;
+                    enIyiIlerleme = 0;
                 }
 
                 konum(mevcut);
@@ -243,6 +244,7 @@ namespace Zaldatix.Guncelleyici
                                     + yanit.Headers["Content-Range"] + "), baştan indirilecek.");
                                 Dosya.Sil(part);
                                 konum(0);
+                                enIyiIlerleme = 0;
                                 son = new IOException("beklenmeyen Content-Range");
                                 dosyaAcildi = false;
                                 sunucundaYok = true;
@@ -258,6 +260,7 @@ namespace Zaldatix.Guncelleyici
                             // Sunucu aralığı yok saydı; gelen akışı baştan oku.
                             if (mevcut > 0 || bas > 0) Gunluk.Yaz(ad + ": sunucu aralıklı indirmeyi desteklemiyor (HTTP " + (int)yanit.StatusCode + "), baştan okunuyor.");
                             konum(0);
+                            enIyiIlerleme = 0;
                         }
 
                         long atlanacak = yanit.StatusCode == HttpStatusCode.PartialContent ? 0 : bas;
@@ -310,6 +313,7 @@ namespace Zaldatix.Guncelleyici
                     {
                         Dosya.Sil(part); // aralık geçersiz: baştan
                         konum(0);
+                        enIyiIlerleme = 0;
                         sunucundaYok = true;
                     }
                     if (kod == 404)

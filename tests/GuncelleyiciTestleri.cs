@@ -114,6 +114,13 @@ namespace Zaldatix.Guncelleyici.Testler
                 Assert.Null(ind.KucukIndir("haberler.json", 1000, true));
                 ind.Durdur();
                 Assert.Throws<IptalHatasi>(() => ind.KucukIndir("yama.json", 1000, false));
+
+                // Beklenenden büyük parça silinir; bağlantı her seferinde eski boyun altında kesilse de
+                // her deneme ilerlediği için indirme vazgeçmeden tamamlanır.
+                File.WriteAllBytes(part, new byte[400000]);
+                for (int i = 0; i < 5; i++) s.Kesikler.Enqueue(50000);
+                new Indirici(s.Adres).BlobIndir("buyuk.gz", veri.Length, part, k => { });
+                Assert.Equal(veri, File.ReadAllBytes(part));
             }
         }
     }

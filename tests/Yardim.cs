@@ -81,6 +81,8 @@ namespace Zaldatix.Guncelleyici.Testler
         private readonly string klasor;
         public readonly string Adres;
         public readonly List<string> Istekler = new List<string>();
+        // Sıradaki yanıtlar bu kadar bayttan sonra kesilir (bağlantı kopar).
+        public readonly Queue<int> Kesikler = new Queue<int>();
 
         public DosyaSunucusu(string klasor)
         {
@@ -113,9 +115,11 @@ namespace Zaldatix.Guncelleyici.Testler
                         c.Response.StatusCode = 206;
                         c.Response.AddHeader("Content-Range", "bytes " + bas + "-" + (b.Length - 1) + "/" + b.Length);
                     }
+                    int n = b.Length - bas;
+                    lock (Kesikler) if (Kesikler.Count > 0) n = Math.Min(n, Kesikler.Dequeue());
                     c.Response.ContentLength64 = b.Length - bas;
-                    c.Response.OutputStream.Write(b, bas, b.Length - bas);
-                    c.Response.Close();
+                    c.Response.OutputStream.Write(b, bas, n);
+                    if (n < b.Length - bas) c.Response.Abort(); else c.Response.Close();
                 }
                 catch (Exception) { }
             }
