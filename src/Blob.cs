@@ -83,6 +83,20 @@ namespace Zaldatix.Guncelleyici
                     byte[] iv = new byte[Sifre.IvBoyu];
                     Buffer.BlockCopy(hdr, Sihir.Length, iv, 0, iv.Length);
 
+                    // GZipStream reads past the end of the gzip data into its own buffer and drops
+                    // those bytes, so the end of the decrypted data is decrypted here on its own: the
+                    // last (at most) two blocks, with the block before them (or the IV) as their IV.
+                    byte[] onceki = new byte[Sifre.BlokBoyu];
+                    byte[] sonBloklar = new byte[(int)Math.Min(veri, 2 * Sifre.BlokBoyu)];
+                    baz.Seek(boy - sonBloklar.Length - onceki.Length, SeekOrigin.Begin);
+                    TamOku(baz, onceki);
+                    TamOku(baz, sonBloklar);
+                    baz.Seek(BaslikBoyu, SeekOrigin.Begin);
+                    byte[] kuyruk;
+                    using (Aes ka = Sifre.Yeni(anahtar, onceki, PaddingMode.PKCS7))
+                    using (ICryptoTransform kd = ka.CreateDecryptor())
+                        kuyruk = kd.TransformFinalBlock(sonBloklar, 0, sonBloklar.Length);
+
                     using (Aes a = Sifre.Yeni(anahtar, iv, PaddingMode.PKCS7))
                     using (ICryptoTransform dec = a.CreateDecryptor())
                     {
@@ -92,8 +106,8 @@ namespace Zaldatix.Guncelleyici
                         CryptoStream cs = new CryptoStream(baz, dec, CryptoStreamMode.Read);
                         try
                         {
-                            // GzipAc leaves cs open, so the decrypted bytes left after the gzip
-                            // stream can still be read here.
+                            // GzipAc leaves cs open, so the decrypted bytes that the gzip stream
+                            // did not buffer can still be read here.
                             long acilan = GzipAc(cs, azami, yaz, iptalMi);
                             byte[] geri = new byte[4096];
                             long arta = 0;
@@ -103,6 +117,11 @@ namespace Zaldatix.Guncelleyici
                             // package invalid, even though its contents were already passed to
                             // yaz.
                             if (arta > 0) throw new BozukVeriHatasi("gzip akışından sonra " + arta + " bayt artık veri var");
+                            // Gzip data that ends where the decrypted data ends has the unpacked size
+                            // (ISIZE) in its last four bytes; bytes the gzip stream swallowed end it
+                            // with something else.
+                            if (kuyruk.Length >= 4 && BitConverter.ToUInt32(kuyruk, kuyruk.Length - 4) != (uint)acilan)
+                                throw new BozukVeriHatasi("gzip akışından sonra artık veri var");
                             return acilan;
                         }
                         finally

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Security.Cryptography;
 using Xunit;
 
 namespace Zaldatix.Guncelleyici.Testler
@@ -71,6 +72,23 @@ namespace Zaldatix.Guncelleyici.Testler
                 foreach (string d in Dosyalar)
                     Assert.Equal(File.ReadAllBytes(Path.Combine(oyun, d)), File.ReadAllBytes(Path.Combine(kok, d)));
             }
+
+            // gzip verisinin ardında birkaç artık bayt olan şifreli blob açılmaz.
+            MemoryStream gzip = new MemoryStream();
+            using (GZipStream gz = new GZipStream(gzip, CompressionMode.Compress, true))
+                gz.Write(new byte[1000], 0, 1000);
+            gzip.Write(new byte[] { 1, 2, 3 }, 0, 3);
+            byte[] iv = Sifre.Rastgele(Sifre.IvBoyu);
+            string blob = Path.Combine(Yardim.Klasor(), "artik.mdy");
+            using (FileStream f = File.Create(blob))
+            using (Aes a = Sifre.Yeni(anahtar, iv, PaddingMode.PKCS7))
+            using (ICryptoTransform sifreleyici = a.CreateEncryptor())
+            {
+                Blob.BaslikYaz(f, iv);
+                byte[] c = sifreleyici.TransformFinalBlock(gzip.ToArray(), 0, (int)gzip.Length);
+                f.Write(c, 0, c.Length);
+            }
+            Assert.Throws<BozukVeriHatasi>(() => Blob.Ac(blob, anahtar, 1000, (b, n) => { }, null));
         }
 
         [Fact]
