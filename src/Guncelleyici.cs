@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Cache;
 using System.Globalization;
 using System.Threading;
 using System.Collections.Generic;
@@ -31,7 +32,7 @@ namespace Zaldatix.Guncelleyici
     sealed class Indirici
     {
         public const string KullaniciAjani = "Zaldatix-Guncelleyici/1.0";
-        /// <summary>Arka arkaya bu kadar denemede ileme sıfır kalırsa vazgeçilir.</summary>
+        /// <summary>Arka arkaya bu kadar denemede ilerleme sıfır kalırsa vazgeçilir.</summary>
         public const int IlerlemesizSinir = 4;
         /// <summary>Bir dosya için en fazla bu kadar deneme.</summary>
         public const int MutlakSinir = 200;
@@ -61,16 +62,15 @@ namespace Zaldatix.Guncelleyici
 
         HttpWebRequest IstekHazirla(string url)
         {
-            // CDN'in eski bir sürümü önlemesini engelle: her istek özgün olmalı.
+            // CDN'in eski bir sürümü sunmasını engelle: istekler önbelleğe alınmaz.
             HttpWebRequest r = (HttpWebRequest)WebRequest.Create(url);
             r.UserAgent = KullaniciAjani;
             r.Timeout = 30000;
             r.ReadWriteTimeout = 60000;
             r.AllowAutoRedirect = true;
             r.MaximumAutomaticRedirections = 10; // .NET'in varsayılanı 50'dir
-            r.AutomaticDecompression = DecompressionMethods.None; // Content-Length tek başına güvenilmel.
-            r.CachePolicy = new System.Net.Cache.HttpRequestCachePolicy(
-                System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
+            r.AutomaticDecompression = DecompressionMethods.None; // Content-Length sıkıştırılmış boyla tutarlı kalsın.
+            r.CachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
             lock (aktif)
             {
                 if (durdu) throw new IptalHatasi();
@@ -196,8 +196,8 @@ namespace Zaldatix.Guncelleyici
         {
             string url = adres + ad;
             Exception son = null;
-            int deneme = 0;
-            int ikiYuzDortSayaci = 0;
+            int bulunamadi = 0;
+            int ilerlemesizDeneme = 0;
             long enIyiIlerleme = File.Exists(part) ? new FileInfo(part).Length : 0;
 
             for (int mutlak = 1; mutlak <= MutlakSinir; mutlak++)
@@ -208,7 +208,7 @@ namespace Zaldatix.Guncelleyici
 
                 if (mevcut > beklenen)
                 {
-                    // Paketin önceki sürümünden kalmış bozuk parça: sil ve baştan iste, ilerling.
+                    // Paketin önceki sürümünden kalmış bozuk parça: sil ve baştan iste.
                     Gunluk.Yaz(ad + ": yarım dosya beklenenden büyük, siliniyor.");
                     Dosya.Sil(part);
                     mevcut = 0;
@@ -219,7 +219,7 @@ namespace Zaldatix.Guncelleyici
 
                 if (mevcut == beklenen && beklenen > 0) return; // zaten tam (devam ettirilen oturum)
 
-                bool sunucundaYok = false;
+                bool beklemeden = false;
                 HttpWebRequest istek = IstekHazirla(url);
                 if (aralikli) istek.AddRange(bas + mevcut, bas + beklenen - 1);
                 else if (mevcut > 0) istek.AddRange(mevcut);
@@ -230,8 +230,8 @@ namespace Zaldatix.Guncelleyici
                     {
                         YanitDenetle(yanit);
 
-                        long boslukAtla = 0;
-                        bool dosyaAcildi = true;
+                        long surdurulen = 0;
+                        bool govdeOkunacak = true;
 
                         if (yanit.StatusCode == HttpStatusCode.PartialContent)
                         {
@@ -246,12 +246,12 @@ namespace Zaldatix.Guncelleyici
                                 konum(0);
                                 enIyiIlerleme = 0;
                                 son = new IOException("beklenmeyen Content-Range");
-                                dosyaAcildi = false;
-                                sunucundaYok = true;
+                                govdeOkunacak = false;
+                                beklemeden = true;
                             }
                             else
                             {
-                                boslukAtla = mevcut;
+                                surdurulen = mevcut;
                                 if (mevcut > 0) Gunluk.Yaz(ad + ": kaldığı yerden sürüyor (" + mevcut + " bayt zaten var, HTTP 206).");
                             }
                         }
@@ -265,11 +265,11 @@ namespace Zaldatix.Guncelleyici
 
                         long atlanacak = yanit.StatusCode == HttpStatusCode.PartialContent ? 0 : bas;
 
-                        if (dosyaAcildi)
+                        if (govdeOkunacak)
                         {
-                        long indirildi = boslukAtla;
+                        long indirildi = surdurulen;
                         using (Stream veriAkisi = yanit.GetResponseStream())
-                        using (var cikis = new FileStream(part, boslukAtla == 0 ? FileMode.Create : FileMode.Append,
+                        using (var cikis = new FileStream(part, surdurulen == 0 ? FileMode.Create : FileMode.Append,
                             FileAccess.Write, FileShare.Read, 65536))
                         {
                             byte[] tampon = new byte[65536];
@@ -314,12 +314,12 @@ namespace Zaldatix.Guncelleyici
                         Dosya.Sil(part); // aralık geçersiz: baştan
                         konum(0);
                         enIyiIlerleme = 0;
-                        sunucundaYok = true;
+                        beklemeden = true;
                     }
                     if (kod == 404)
                     {
-                        deneme++;
-                        if (deneme >= 2) break;
+                        bulunamadi++;
+                        if (bulunamadi >= 2) break;
                     }
                 }
                 catch (IOException ex)
@@ -333,27 +333,27 @@ namespace Zaldatix.Guncelleyici
                     Birak(istek);
                 }
 
-                // Her tur ilerleme kaydeder; ikiYuzDortSayaci ilerlemesiz turları sayar.
+                // Her tur ilerlemeyi kaydeder; ilerlemesizDeneme ilerlemesiz turları sayar.
                 long yeni = File.Exists(part) ? new FileInfo(part).Length : 0;
                 bool artti = yeni > enIyiIlerleme;
                 if (artti)
                 {
                     enIyiIlerleme = yeni;
-                    ikiYuzDortSayaci = 0;
+                    ilerlemesizDeneme = 0;
                 }
                 else
                 {
-                    ikiYuzDortSayaci++;
+                    ilerlemesizDeneme++;
                 }
 
-                if (ikiYuzDortSayaci >= IlerlemesizSinir)
+                if (ilerlemesizDeneme >= IlerlemesizSinir)
                 {
-                    Gunluk.Yaz(ad + ": art arda " + ikiYuzDortSayaci + " denemede ilerleme olmadı; vazgeçiliyor.");
+                    Gunluk.Yaz(ad + ": art arda " + ilerlemesizDeneme + " denemede ilerleme olmadı; vazgeçiliyor.");
                     break;
                 }
 
-                if (!sunucundaYok)
-                    Bekle(artti ? 500 : 1000 * ikiYuzDortSayaci);
+                if (!beklemeden)
+                    Bekle(artti ? 500 : 1000 * ilerlemesizDeneme);
             }
 
             throw new GuncellemeHatasi(ad + " indirilemedi: " + (son != null ? son.Message : "bilinmeyen hata"));
@@ -426,7 +426,7 @@ namespace Zaldatix.Guncelleyici
                 string part = Path.Combine(indir, g.Sha256 + m.Uzanti + ".part");
                 string metin = "İndiriliyor: " + g.Yol + " (" + Bicim.Boyut(g.Boyut) + ")";
                 long onceki = biten;
-                indirici.BlobIndir((g.Pl ?? g.Yol) + m.Uzanti, g.GzBoyut, part, konum => ilerleme(Binde(onceki + konum, toplam), metin));
+                indirici.BlobIndir((g.PaketYolu ?? g.Yol) + m.Uzanti, g.GzBoyut, part, konum => ilerleme(Binde(onceki + konum, toplam), metin));
                 Yerlestir(part, Yollar.Birlestir(kok, g.Yol), g, acar);
                 biten += g.GzBoyut;
             }

@@ -14,11 +14,11 @@ namespace Zaldatix.Guncelleyici
         public string Sha256;
         public long GzBoyut;    // sıkıştırılmış boyut
         public long Zaman;
-        public string Pl;       // paketteki yolu (farklıysa)
+        public string PaketYolu;  // paketteki yolu (farklıysa)
 
         public DosyaGirdisi Kopya()
         {
-            return new DosyaGirdisi { Yol = Yol, Boyut = Boyut, Sha256 = Sha256, GzBoyut = GzBoyut, Zaman = Zaman, Pl = Pl };
+            return new DosyaGirdisi { Yol = Yol, Boyut = Boyut, Sha256 = Sha256, GzBoyut = GzBoyut, Zaman = Zaman, PaketYolu = PaketYolu };
         }
     }
     // yama.json (güncelleme sunucusu) ve .zaldatix_yama/kurulu.json (kurulu dosyalar) listesi.
@@ -60,7 +60,7 @@ namespace Zaldatix.Guncelleyici
                     if (!kurulu)
                     {
                         g.GzBoyut = Json.Sayi(d, "gz_boyut", true, 0);
-                        g.Pl = Json.Metin(d, "pl", false);
+                        g.PaketYolu = Json.Metin(d, "pl", false);
                     }
                     if (g.Yol.Length == 0 || g.Boyut < 0 || g.GzBoyut < 0 || !gorulen.Add(g.Yol))
                         throw new BozukVeriHatasi("geçersiz girdi: " + g.Yol);
@@ -87,7 +87,7 @@ namespace Zaldatix.Guncelleyici
                   .Append(g.Boyut.ToString(CultureInfo.InvariantCulture)).Append(", \"sha256\": \"").Append(g.Sha256)
                   .Append("\", \"gz_boyut\": ").Append(g.GzBoyut.ToString(CultureInfo.InvariantCulture))
                   .Append(", \"zaman\": ").Append(g.Zaman.ToString(CultureInfo.InvariantCulture));
-                if (g.Pl != null) sb.Append(", \"pl\": \"").Append(Json.Kacis(g.Pl)).Append('"');
+                if (g.PaketYolu != null) sb.Append(", \"pl\": \"").Append(Json.Kacis(g.PaketYolu)).Append('"');
                 sb.Append('}');
             }
             sb.Append("\n]}\n");

@@ -49,14 +49,14 @@ namespace Zaldatix.Guncelleyici.Testler
         public void Manifest_YazilaniGeriOkurBozuguReddeder()
         {
             Manifest m = new Manifest { Surum = "1.2", Uzanti = Blob.Sifreli, AnahtarIzi = "0123456789abcdef" };
-            m.Dosyalar.Add(new DosyaGirdisi { Yol = "veri/a b.bin", Boyut = 3, Sha256 = Ozet64, GzBoyut = 40, Zaman = 638000000000000000, Pl = "p/1" });
+            m.Dosyalar.Add(new DosyaGirdisi { Yol = "veri/a b.bin", Boyut = 3, Sha256 = Ozet64, GzBoyut = 40, Zaman = 638000000000000000, PaketYolu = "p/1" });
             Manifest g = Manifest.Coz(m.Yaz(), "yama.json", false);
             Assert.Equal("1.2", g.Surum);
             Assert.Equal(Blob.Sifreli, g.Uzanti);
             Assert.Equal("0123456789abcdef", g.AnahtarIzi);
             DosyaGirdisi d = g.Dosyalar[0];
             Assert.Equal(new object[] { "veri/a b.bin", 3L, Ozet64, 40L, 638000000000000000L, "p/1" },
-                         new object[] { d.Yol, d.Boyut, d.Sha256, d.GzBoyut, d.Zaman, d.Pl });
+                         new object[] { d.Yol, d.Boyut, d.Sha256, d.GzBoyut, d.Zaman, d.PaketYolu });
 
             string dosya = "{\"yol\": \"a\", \"boyut\": 1, \"sha256\": \"" + Ozet64 + "\", \"gz_boyut\": 2, \"zaman\": 3}";
             Func<string, string> yama = ek => "{\"surum\": \"1\"" + ek + "}";
