@@ -46,7 +46,7 @@ namespace Zaldatix.Guncelleyici
         // 16 baytlık durum isteği/yanıtının imzası
         private const uint DurumImza = 0x5244444D;
 
-        public static byte[] KucukIndir(string adres, int azBayt, int zamanAsimiMs)
+        public static byte[] KucukIndir(string adres, int azami, int zamanAsimiMs)
         {
             try
             {
@@ -65,8 +65,8 @@ namespace Zaldatix.Guncelleyici
                     while ((n = akis.Read(tampon, 0, tampon.Length)) > 0)
                     {
                         cikis.Write(tampon, 0, n);
-                        if (cikis.Length > azBayt)
-                            throw new IOException("dosya çok büyük (" + azBayt + " bayt sınırı)");
+                        if (cikis.Length > azami)
+                            throw new IOException("dosya çok büyük (" + azami + " bayt sınırı)");
                     }
                     return cikis.ToArray();
                 }
@@ -79,7 +79,7 @@ namespace Zaldatix.Guncelleyici
         }
 
         // Önbellek kırıcı (CDN/proxy'nin eski kopyayı tutmaması için)
-        private static string Zaman()
+        private static string OnbellekKirici()
         {
             return "?t=" + DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture);
         }
@@ -118,7 +118,7 @@ namespace Zaldatix.Guncelleyici
 
         public static List<Haber> HaberleriAl(string adres, string onbellek)
         {
-            byte[] ham = adres != null ? KucukIndir(adres + "haberler.json" + Zaman(), 256 * 1024, 8000) : null;
+            byte[] ham = adres != null ? KucukIndir(adres + "haberler.json" + OnbellekKirici(), 256 * 1024, 8000) : null;
             List<Haber> cozulen = ham != null ? HaberCoz(ham) : null;
             if (cozulen != null)
             {
@@ -170,7 +170,7 @@ namespace Zaldatix.Guncelleyici
 
         public static List<Kanal> KanallariAl(string adres, string onbellek)
         {
-            byte[] ham = adres != null ? KucukIndir(adres + "sunucular.json" + Zaman(), 64 * 1024, 8000) : null;
+            byte[] ham = adres != null ? KucukIndir(adres + "sunucular.json" + OnbellekKirici(), 64 * 1024, 8000) : null;
             List<Kanal> cozulen = ham != null ? KanalCoz(ham) : null;
             if (cozulen != null && cozulen.Count > 0)
             {
@@ -182,9 +182,9 @@ namespace Zaldatix.Guncelleyici
             if (cozulen != null && cozulen.Count > 0) return cozulen;
             cozulen = new List<Kanal>();
             Kanal v = new Kanal();
-            v.Ad = BaslaticiVeri.VarsayilanKanalAdi;
-            v.Adres = BaslaticiVeri.KanalAdresi;
-            v.Port = BaslaticiVeri.VarsayilanKanalPortu;
+            v.Ad = VarsayilanKanalAdi;
+            v.Adres = KanalAdresi;
+            v.Port = VarsayilanKanalPortu;
             cozulen.Add(v);
             return cozulen;
         }
@@ -204,7 +204,7 @@ namespace Zaldatix.Guncelleyici
                     Kanal kk = new Kanal();
                     kk.Ad = Kirp(Json.Metin(k, "ad", false), 40) ?? "Kanal";
                     kk.Adres = Json.Metin(k, "adres", false);
-                    kk.Port = (int)Json.Sayi(k, "port", false, 443L);
+                    kk.Port = (int)Json.Sayi(k, "port", false, VarsayilanKanalPortu);
                     if (!string.IsNullOrEmpty(kk.Adres) && kk.Port > 0 && kk.Port <= 65535) sonuc.Add(kk);
                     if (sonuc.Count >= 8) break;
                 }

@@ -167,26 +167,26 @@ namespace Zaldatix.Guncelleyici
         public static bool AnahtarTutuyor(string yol, byte[] anahtar)
         {
             // The 20-byte header plus the first 16-byte cipher block.
-            byte[] hdr = new byte[20 + 16];
+            byte[] hdr = new byte[BaslikBoyu + Sifre.BlokBoyu];
             using (FileStream f = new FileStream(yol, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 // Files that are too short or not block-aligned return false instead of throwing
                 // as Ac does; a file of exactly 36 bytes passes.
-                if (f.Length < hdr.Length || (f.Length - 20) % 16 != 0) return false;
+                if (f.Length < hdr.Length || (f.Length - BaslikBoyu) % Sifre.BlokBoyu != 0) return false;
                 int o = 0, n;
                 while (o < hdr.Length && (n = f.Read(hdr, o, hdr.Length - o)) > 0) o += n;
                 if (o < hdr.Length) return false;
             }
             for (int i = 0; i < Sihir.Length; i++)
                 if (hdr[i] != Sihir[i]) return false;
-            byte[] iv = new byte[16];
-            Buffer.BlockCopy(hdr, Sihir.Length, iv, 0, 16);
-            byte[] cozum = new byte[16];
+            byte[] iv = new byte[Sifre.IvBoyu];
+            Buffer.BlockCopy(hdr, Sihir.Length, iv, 0, iv.Length);
+            byte[] cozum = new byte[Sifre.BlokBoyu];
             // No padding mode, because a single block decrypted on its own is not the final,
             // padded block.
             using (Aes a = Sifre.Yeni(anahtar, iv, PaddingMode.None))
             using (ICryptoTransform d = a.CreateDecryptor())
-                d.TransformBlock(hdr, 20, 16, cozum, 0);
+                d.TransformBlock(hdr, BaslikBoyu, Sifre.BlokBoyu, cozum, 0);
             // Checks the gzip magic bytes and the deflate method byte; with a wrong key the
             // decrypted bytes look random and match only by chance.
             return cozum[0] == 0x1F && cozum[1] == 0x8B && cozum[2] == 0x08;
