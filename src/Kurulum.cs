@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -132,9 +133,9 @@ namespace Zaldatix.Guncelleyici
             var korumali = new[] { Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86, Environment.SpecialFolder.Windows };
             foreach (var sf in korumali)
             {
-                string kut = Environment.GetFolderPath(sf);
-                if (!string.IsNullOrEmpty(kut) && (tam + "\\").StartsWith(kut.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
-                    return "\"" + kut + "\" altına kurulmaz (oyun kendini güncelleyebilmek için yazma izni ister). Başka bir klasör seçin.";
+                string korumaliKlasor = Environment.GetFolderPath(sf);
+                if (!string.IsNullOrEmpty(korumaliKlasor) && (tam + "\\").StartsWith(korumaliKlasor.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+                    return "\"" + korumaliKlasor + "\" altına kurulmaz (oyun kendini güncelleyebilmek için yazma izni ister). Başka bir klasör seçin.";
             }
             string temp = Path.GetTempPath().TrimEnd('\\');
             if ((tam + "\\").StartsWith(temp + "\\", StringComparison.OrdinalIgnoreCase))
@@ -142,11 +143,11 @@ namespace Zaldatix.Guncelleyici
             // Disk türü ve boş yer kontrolü
             try
             {
-                DriveInfo sc = new DriveInfo(Path.GetPathRoot(tam));
-                if (sc.DriveType != DriveType.Fixed && sc.DriveType != DriveType.Removable)
+                DriveInfo surucu = new DriveInfo(Path.GetPathRoot(tam));
+                if (surucu.DriveType != DriveType.Fixed && surucu.DriveType != DriveType.Removable)
                     return "Bu sürücüye kurulmaz; sabit bir disk seçin.";
-                if (sc.IsReady && sc.AvailableFreeSpace < GerekenBayt)
-                    return "Bu diskte yeterli yer yok: " + Bicim.Boyut(sc.AvailableFreeSpace) + " boş, en az " + Bicim.Boyut(GerekenBayt) + " gerekli.";
+                if (surucu.IsReady && surucu.AvailableFreeSpace < GerekenBayt)
+                    return "Bu diskte yeterli yer yok: " + Bicim.Boyut(surucu.AvailableFreeSpace) + " boş, en az " + Bicim.Boyut(GerekenBayt) + " gerekli.";
             }
             catch (Exception) { /* disk bilgisi alınamadıysa kurulum denensin */ }
             return null;
@@ -241,17 +242,17 @@ namespace Zaldatix.Guncelleyici
                 Type shellTur = Type.GetTypeFromProgID("WScript.Shell");
                 if (shellTur == null) throw new InvalidOperationException("WScript.Shell yok");
                 shell = Activator.CreateInstance(shellTur);
-                sc = shellTur.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
+                sc = shellTur.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
                 Type scTur = sc.GetType();
-                scTur.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { hedef });
-                scTur.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { calismaKlasoru });
-                scTur.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { hedef + ",0" });
-                scTur.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { "EBOİN — Ağlayan Kaya'nın Gözyaşları" });
-                scTur.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, sc, null);
+                scTur.InvokeMember("TargetPath", BindingFlags.SetProperty, null, sc, new object[] { hedef });
+                scTur.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, sc, new object[] { calismaKlasoru });
+                scTur.InvokeMember("IconLocation", BindingFlags.SetProperty, null, sc, new object[] { hedef + ",0" });
+                scTur.InvokeMember("Description", BindingFlags.SetProperty, null, sc, new object[] { "EBOİN — Ağlayan Kaya'nın Gözyaşları" });
+                scTur.InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
                 Gunluk.Yaz("Kısayol yazıldı: " + lnk);
             }
             catch (Exception ex) { Gunluk.Yaz("Kısayol yazılamadı (" + lnk + "): " + ex.Message); }
-            finally { if (sc != null && System.Runtime.InteropServices.Marshal.IsComObject(sc)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(sc); if (shell != null && System.Runtime.InteropServices.Marshal.IsComObject(shell)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell); }
+            finally { if (sc != null && Marshal.IsComObject(sc)) Marshal.FinalReleaseComObject(sc); if (shell != null && Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell); }
         }
 
         // HKCU altında "Uygulamalar ve özellikler" girdisi; kaldırma komutu bu EXE'ye --kaldir argümanıyla işaret eder
@@ -381,9 +382,9 @@ namespace Zaldatix.Guncelleyici
 
             try
             {
-                string baglayici = Path.Combine(Path.GetTempPath(), "EBOIN_Kaldir_" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".exe");
-                File.Copy(Yollar.Uzun(Assembly.GetExecutingAssembly().Location), baglayici);
-                var psi = new ProcessStartInfo(baglayici);
+                string geciciKopya = Path.Combine(Path.GetTempPath(), "EBOIN_Kaldir_" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".exe");
+                File.Copy(Yollar.Uzun(Assembly.GetExecutingAssembly().Location), geciciKopya);
+                var psi = new ProcessStartInfo(geciciKopya);
                 psi.Arguments = "--kaldir-devam \"" + kok.TrimEnd('\\') + "\" --bekle-pid " + Process.GetCurrentProcess().Id;
                 psi.UseShellExecute = false;
                 psi.WorkingDirectory = Path.GetTempPath();
@@ -485,12 +486,12 @@ namespace Zaldatix.Guncelleyici
             {
                 Type shellTur = Type.GetTypeFromProgID("WScript.Shell");
                 shell = Activator.CreateInstance(shellTur);
-                sc = shellTur.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
-                string hedef = sc.GetType().InvokeMember("TargetPath", System.Reflection.BindingFlags.GetProperty, null, sc, null) as string;
+                sc = shellTur.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
+                string hedef = sc.GetType().InvokeMember("TargetPath", BindingFlags.GetProperty, null, sc, null) as string;
                 return hedef != null && Yollar.Esit(hedef, Path.Combine(kok, ExeAdi));
             }
             catch (Exception) { return false; }
-            finally { if (sc != null && System.Runtime.InteropServices.Marshal.IsComObject(sc)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(sc); if (shell != null && System.Runtime.InteropServices.Marshal.IsComObject(shell)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell); }
+            finally { if (sc != null && Marshal.IsComObject(sc)) Marshal.FinalReleaseComObject(sc); if (shell != null && Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell); }
         }
 
         // Verilen klasördeki Zaldatix.exe açık mı (yolu okunamayan süreç de açık sayılır)
