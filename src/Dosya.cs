@@ -29,28 +29,28 @@ namespace Zaldatix.Guncelleyici
             return hr == 32 || hr == 33; // ERROR_SHARING/LOCK_VIOLATION
         }
 
-        /// <summary>Retry wrapper around a cluster of described failures</summary>
-        private static void Tekrarla(string ne, string ayrinti, System.Action islem)
+        /// <summary>İşlemi geçici kilitlerde bekleyerek yeniden dener.</summary>
+        private static void Tekrarla(string ne, string ayrinti, Action islem)
         {
-            int s = 1;
+            int deneme = 1;
             while (true)
             {
                 try
                 {
                     islem();
-                    if (s > 1)
-                        Gunluk.Yaz(ne + " " + s + ". denemede başarılı: " + ayrinti);
+                    if (deneme > 1)
+                        Gunluk.Yaz(ne + " " + deneme + ". denemede başarılı: " + ayrinti);
                     return;
                 }
                 catch (Exception e)
                 {
-                    if (s >= DenemeSayisi || !GeciciKilitMi(e)) throw;
-                    int bekle = Math.Min(500, 100 * s);
-                    Gunluk.Yaz(ne + " olmadı (" + ayrinti + ", deneme " + s + "/" + DenemeSayisi
+                    if (deneme >= DenemeSayisi || !GeciciKilitMi(e)) throw;
+                    int bekle = Math.Min(500, 100 * deneme);
+                    Gunluk.Yaz(ne + " olmadı (" + ayrinti + ", deneme " + deneme + "/" + DenemeSayisi
                         + "): " + e.Message.Trim() + " — " + bekle + " ms sonra yeniden deneniyor.");
                     Thread.Sleep(bekle);
                 }
-                s++;
+                deneme++;
             }
         }
 
@@ -62,16 +62,16 @@ namespace Zaldatix.Guncelleyici
                 File.SetAttributes(yol, FileAttributes.Normal);
                 File.Delete(yol); });
 
-        /// <summary> File Move </summary>
+        /// <summary>Dosya taşıma.</summary>
         public static void Tasi(string kaynak, string hedef) =>
             Tekrarla("Taşıma", kaynak + " -> " + hedef, () => { File.Move(kaynak, hedef); });
 
-        /// <summary> File Copy </summary>
+        /// <summary>Dosya kopyalama.</summary>
         public static void Kopyala(string kaynak, string hedef) =>
             Tekrarla("Kopyalama", kaynak + " -> " + hedef, () => { File.Copy(kaynak, hedef); });
 
         /// <summary>
-        /// Folder Delete
+        /// Klasör silme: salt okunur öznitelikler kaldırılıp klasör içiyle silinir.
         /// </summary>
         public static void KlasorSil(string yol)
         {

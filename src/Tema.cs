@@ -19,7 +19,7 @@ namespace Zaldatix.Guncelleyici
 
         // GDI+ belleği yaşarken serbest bırakılmamalı — yüklenen aileleri ve bellek
         // adreslerini tutup ömür boyu sakla (Dispose çağrılmıyor).
-        private static System.Drawing.Text.PrivateFontCollection pfc;
+        private static PrivateFontCollection pfc;
         private static FontFamily baslikAile;
         private static FontFamily metinAile;
         private static FontFamily kalinAile;
@@ -118,7 +118,6 @@ namespace Zaldatix.Guncelleyici
                     if (s == null) return null;
                     MemoryStream ms = new MemoryStream();  // GDI+ akışı lazy okur; açık kalsın
                     s.CopyTo(ms);
-                    s.Dispose();
                     ms.Position = 0;
                     return Image.FromStream(ms);
                 }
@@ -136,7 +135,7 @@ namespace Zaldatix.Guncelleyici
             try
             {
                 using (Stream s = Kaynak("simge.ico"))
-                    if (s != null) return new System.Drawing.Icon(s);
+                    if (s != null) return new Icon(s);
             }
             catch (Exception) { }
             try { return Icon.ExtractAssociatedIcon(System.Reflection.Assembly.GetExecutingAssembly().Location); }
@@ -220,8 +219,8 @@ namespace Zaldatix.Guncelleyici
                 {
                     Color ust = uzerinde ? Color.FromArgb(255, 226, 158) : Tema.AltinAcik;
                     Color alt = basili ? Color.FromArgb(130, 90, 32) : (uzerinde ? Color.FromArgb(192, 142, 62) : Tema.AltinKoyu);
-                    using (LinearGradientBrush f2 = new LinearGradientBrush(r, ust, alt, LinearGradientMode.Vertical))
-                        g.FillPath(f2, yol);
+                    using (LinearGradientBrush gradyan = new LinearGradientBrush(r, ust, alt, LinearGradientMode.Vertical))
+                        g.FillPath(gradyan, yol);
                     using (Pen p = new Pen(Color.FromArgb(200, 255, 236, 180), 1.2f * s)) g.DrawPath(p, yol);
                     Yaz(g, metin, f, Tema.YaziKoyu, r, StringAlignment.Center, StringAlignment.Center, false);
                 }
